@@ -29,7 +29,7 @@ namespace Galvenex.Bootstrapper.UX.ViewModels
                 // current directory as fallback.
                 InstallFolderPropertyName = "WixBundleLayoutDirectory";
 
-                if (string.IsNullOrWhiteSpace(InstallFolder))
+                if (string.IsNullOrWhiteSpace(MameBA.Model.GetStringVariables(InstallFolderPropertyName)))
                 {
                     InstallFolder = Directory.GetCurrentDirectory();
                 }
