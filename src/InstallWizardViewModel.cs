@@ -103,7 +103,7 @@ namespace Galvenex.Bootstrapper.UX.ViewModels
                 // The mutex is requested with initial ownership. If mutexCreated comes back false,
                 // another process already holds a mutex of this name, so the Windows Installer may
                 // be busy. The using block releases the handle at once, so this is only a probe.
-                using (var mutex = new Mutex(true, "_MSIExecute", out mutexCreated))
+                using (var mutex = new Mutex(true, @"Global\_MSIExecute", out mutexCreated))
                 {
                     if (!mutexCreated)
                     {
@@ -281,11 +281,11 @@ namespace Galvenex.Bootstrapper.UX.ViewModels
                 return;
             }
 
-            // Here the finish page is queued but execution continues. The later NavigateNext may
-            // still queue another page behind it.
+            // A conflict already reported ends the run as a user exit, before any page or plan.
             if (MameBA.Model.Engine.StringVariables.Contains("CONFLICT_APP_NAME"))
             {
-                InvokeNavigateToFinishPage();
+                FinishErrorAction(MameBA.ERROR_INSTALL_USEREXIT);
+                return;
             }
 
             // 条件式が指定されていれば評価結果を設定する
@@ -407,7 +407,7 @@ namespace Galvenex.Bootstrapper.UX.ViewModels
                     // 他のインストールと競合
                     if (IsConfictProducts())
                     {
-                        InvokeNavigateToFinishPage();
+                        FinishErrorAction(MameBA.ERROR_INSTALL_USEREXIT);
                         return;
                     }
 
