@@ -92,7 +92,7 @@ namespace Galvenex.Bootstrapper.UX.ViewModels
         /// Returns true after it has reported the conflict and ended the wizard with the given
         /// status. Callers must stop their own processing in that case.
         /// </summary>
-        private bool IsMsiExecue(int status)
+        private bool IsMsiExecuting(int status)
         {
             // MSIは同時に１プロセスしか実行出来ない
             //
@@ -405,7 +405,7 @@ namespace Galvenex.Bootstrapper.UX.ViewModels
 
                 {
                     // 他のインストールと競合
-                    if (IsConfictProducts())
+                    if (IsConflictProducts())
                     {
                         FinishErrorAction(MameBA.ERROR_INSTALL_USEREXIT);
                         return;
@@ -447,7 +447,7 @@ namespace Galvenex.Bootstrapper.UX.ViewModels
         /// that is installed and has a readable name raises the conflict message and returns true.
         /// Registry errors are swallowed and read as no conflict.
         /// </summary>
-        private bool IsConfictProducts()
+        private bool IsConflictProducts()
         {
             // 他のインストールと競合
             var upgradeCode = MameBA.Model.GetStringVariables("BundleUpgradeCode", null);
@@ -505,7 +505,7 @@ namespace Galvenex.Bootstrapper.UX.ViewModels
             // A busy installer is checked before the cancel state is merged in. Abort takes
             // precedence over any Cancel from ResultEventHandler because the method returns before
             // it.
-            if (IsMsiExecue(MameBA.ERROR_INSTALL_ALREADY_RUNNING))
+            if (IsMsiExecuting(MameBA.ERROR_INSTALL_ALREADY_RUNNING))
             {
                 e.Result = Result.Abort;
                 return;
@@ -541,9 +541,9 @@ namespace Galvenex.Bootstrapper.UX.ViewModels
             }
 
             // The check is repeated after planning so that an installer started while the plan ran
-            // still blocks Apply. IsMsiExecue has already routed to the finish page, so this only
+            // still blocks Apply. IsMsiExecuting has already routed to the finish page, so this only
             // has to return.
-            if (IsMsiExecue(MameBA.ERROR_INSTALL_ALREADY_RUNNING))
+            if (IsMsiExecuting(MameBA.ERROR_INSTALL_ALREADY_RUNNING))
             {
                 return;
             }
@@ -1172,7 +1172,7 @@ namespace Galvenex.Bootstrapper.UX.ViewModels
                                 // finish page from here.
                                 if (!IsAsyncAction)
                                 {
-                                    NavigateToFinsithPage();
+                                    NavigateToFinishPage();
                                 }
                             }
                         }
@@ -1211,7 +1211,7 @@ namespace Galvenex.Bootstrapper.UX.ViewModels
         /// This variant navigates synchronously, so it must run on the UI thread. It also sets
         /// IsFinished when there is no full UI.
         /// </summary>
-        public void NavigateToFinsithPage()
+        public void NavigateToFinishPage()
         {
             // DispFinishPage makes finishing happen once, whichever of the two navigate methods
             // runs first.
@@ -1305,7 +1305,7 @@ namespace Galvenex.Bootstrapper.UX.ViewModels
         /// <summary>
         /// コールバック関数郡
         /// </summary>
-        public void SetupHander()
+        public void SetupHandler()
         {
             if (InstallWizardFrame != null)
             {

@@ -50,7 +50,7 @@ namespace Galvenex.Bootstrapper.UX
                 TopLevelWindowHandle = new WindowInteropHelper(InstallWizardFrame).EnsureHandle();
             }
 
-            viewModel.SetupHander();
+            viewModel.SetupHandler();
 
             if (InstallWizardFrame != null)
             {
