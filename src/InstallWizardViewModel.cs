@@ -208,18 +208,18 @@ namespace Galvenex.Bootstrapper.UX.ViewModels
             if (e.BundleTag != installingBundleTag)
             {
                 // アップデータパッケージ、または交換対象パッケージリストに無い製品は競合とする
-                bool isUpper = MameBA.Model.GetNumericVariables("UpdaterPackage") != 0;
-                if (!isUpper)
+                bool isConflict = MameBA.Model.GetNumericVariables("UpdaterPackage") != 0;
+                if (!isConflict)
                 {
                     if (!MameBA.Model.GetStringVariables("ExchangeTargetPackageNames", "")
                                 .Split(';').Contains(e.BundleTag))
                     {
-                        isUpper = true;
+                        isConflict = true;
                     }
                 }
 
                 // アップデート非容認はインストール中止
-                if (isUpper)
+                if (isConflict)
                 {
                     DisplayConflictMessage(MameBA.GetProductName(e.ProductCode));
                     Canceled = true;
@@ -310,9 +310,9 @@ namespace Galvenex.Bootstrapper.UX.ViewModels
                 // is taken as already present and the run ends as a user exit.
                 if (MameBA.Model.Engine.StringVariables.Contains("ContentsInstall"))
                 {
-                    var cnparam = MameBA.Model.GetStringVariables("ContentsInstallCondition", null);
-                    if (!string.IsNullOrWhiteSpace(cnparam) &&
-                        MameBA.Model.GetNumericVariables(cnparam) >= 3)
+                    var contentsInstallCondition = MameBA.Model.GetStringVariables("ContentsInstallCondition", null);
+                    if (!string.IsNullOrWhiteSpace(contentsInstallCondition) &&
+                        MameBA.Model.GetNumericVariables(contentsInstallCondition) >= 3)
                     {
                         var msg = "すでに追加インストール済みです。";
                         MameBA.Log(LogLevel.Standard, msg);
@@ -362,19 +362,18 @@ namespace Galvenex.Bootstrapper.UX.ViewModels
             else
             {
                 var bundleTag = MameBA.Model.GetStringVariables("WixBundleTag", null);
-                bool isUpper = false;
-                isUpper = MameBA.Model.GetNumericVariables("UpdaterPackage") != 0;
+                bool isUpdater = MameBA.Model.GetNumericVariables("UpdaterPackage") != 0;
 
                 // An updater bundle needs a related bundle with the same tag whose operation is a
                 // major upgrade or a minor update. Without one, or with an empty list, it stops
                 // with a user-exit status.
-                if (isUpper)
+                if (isUpdater)
                 {
                     // 有効なコードを持ってるか確認
-                    var p = DetectRelatedPackages
+                    var sameTagPackage = DetectRelatedPackages
                         .FirstOrDefault((item) => item.BundleTag == bundleTag);
 
-                    if (!IsUpdateOperation(p))
+                    if (!IsUpdateOperation(sameTagPackage))
                     {
                         //  有効なアップデート対象が無いので中止
                         var msg = "アップデート可能な製品がインストールされてません。";
@@ -393,7 +392,7 @@ namespace Galvenex.Bootstrapper.UX.ViewModels
 
                 // A related bundle with the same tag found during detection also routes a
                 // non-updater bundle to the update page.
-                if (isUpper || DetectRelatedPackages.Any((item) => item.BundleTag == bundleTag))
+                if (isUpdater || DetectRelatedPackages.Any((item) => item.BundleTag == bundleTag))
                 {
 
                     var desktopShortcutState = MameBA.Model.GetNumericVariables("Installed_DesktopShortcut");
