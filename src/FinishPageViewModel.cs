@@ -153,10 +153,10 @@ namespace Galvenex.Bootstrapper.UX.ViewModels
 
             // おすすめツールのアプリケーションがUIを表示するのを待つため
             // アプリケーションがUIを表示する前に、MameBAが閉じないように、非表示にしておく
-            MameBA.BeginInvoke(new Action(() =>
+            MameBA.BeginInvoke(() =>
             {
                 Root.InstallWizardFrame.Hide();
-            }));
+            });
         }
 
         void LaunchApprovedExeComplete(object sender, LaunchApprovedExeCompleteArgs e)
@@ -181,10 +181,10 @@ namespace Galvenex.Bootstrapper.UX.ViewModels
 
             // Closing is marshalled through BeginInvoke because this event may be raised off the
             // UI thread.
-            MameBA.BeginInvoke(new Action(() =>
+            MameBA.BeginInvoke(() =>
             {
                 Root.InstallWizardFrame.Close();
-            }));
+            });
         }
 
         public string FinishPageText1
