@@ -202,7 +202,7 @@ namespace Galvenex.Bootstrapper.UX.ViewModels
         {
             get
             {
-                var param = true;
+                var visible = true;
 
                 // The model may still be null on the first bindings, so the shortcut option stays
                 // visible by default.
@@ -210,17 +210,17 @@ namespace Galvenex.Bootstrapper.UX.ViewModels
                 {
                     if(MameBA.Model.Engine.StringVariables.Contains("ContentsInstall"))
                     {
-                        param = false;
+                        visible = false;
                     }
                     else if (MameBA.Model.Engine.StringVariables.Contains("HideDesctopSC_Condition"))
                     {
                         // With HideDesctopSC_Condition defined, the option shows only while
                         // ProgMenuRelocation is 0.
-                        param = MameBA.Model.GetNumericVariables("ProgMenuRelocation", 0) == 0;
+                        visible = MameBA.Model.GetNumericVariables("ProgMenuRelocation", 0) == 0;
                     }
                 }
 
-                return param;
+                return visible;
             }
         }
 

@@ -767,10 +767,10 @@ namespace Galvenex.Bootstrapper.UX.ViewModels
                 var ofd = new OpenFileDialog();
                 ofd.FileName = e.LocalSource;
                 ofd.Filter = "すべてのファイル|*.*";
-                var rv = ofd.ShowDialog(InstallWizardFrame);
-                if (rv.HasValue)
+                var dialogResult = ofd.ShowDialog(InstallWizardFrame);
+                if (dialogResult.HasValue)
                 {
-                    if (rv.Value)
+                    if (dialogResult.Value)
                     {
                         MameBA.Model.Engine.SetLocalSource(e.PackageOrContainerId, e.PayloadId, ofd.FileName);
                         e.Result = Result.Retry;
